@@ -1,0 +1,1 @@
+' Stand-in for the released program's starter script; the updater starts it through wscript.exe after the copy.

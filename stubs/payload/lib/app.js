@@ -1,0 +1,1 @@
+// Stand-in for a program file of the released program, in a subfolder.

@@ -1,0 +1,1 @@
+// Stand-in for a program file of the released program, at the package's top level.
