@@ -75,6 +75,12 @@ public class PharmaLogUpdateForm : Form
                 return;
             }
 
+            progressBar.Value = 20;
+            // The server is stopped before the backup and any copying, so nothing it writes after
+            // the backup is lost at the restore, and the copy does not meet files it holds open.
+            KillNodeServer();
+            progressBar.Value = 35;
+
             // The name is stamped to the second, and the folder is not removed after success. Two
             // runs within one second share the same folder.
             var backupDir = Path.Combine(Path.GetTempPath(), "PharmaLogUpdateBackup_" + DateTime.Now.ToString("yyyyMMdd_HHmmss"));
@@ -94,12 +100,6 @@ public class PharmaLogUpdateForm : Form
             {
                 CopyDirectory(uploadsPath, Path.Combine(backupDir, "uploads"), true);
             }
-
-            progressBar.Value = 20;
-            // The server is stopped after the backup and before any copying, so the copy does not
-            // meet files the running server holds open.
-            KillNodeServer();
-            progressBar.Value = 35;
 
             var tmpZip = Path.Combine(Path.GetTempPath(), "pharmalog_update_payload_" + Guid.NewGuid().ToString("N") + ".zip");
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
